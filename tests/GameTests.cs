@@ -21,20 +21,28 @@ public class GameTests
     private static TargetController Game_ => Game.Controller;
     private static Vector3 Ship => PlaneController.Instance.transform.position;
 
-    /// <summary>Runs frames, moving each shard that is about to reach the ship aside first.</summary>
+    /// <summary>Runs frames, moving each shard and diamond that is about to reach the ship aside first.</summary>
     private static void FlyClear(float seconds)
     {
         for (int frame = 0; frame < seconds * 30 && !Game.AtMenu; frame++)
         {
-            foreach (GameObject shard in TargetController.TargetsInScene)
+            foreach (GameObject obj in TargetController.TargetsInScene.Concat(TargetController.PowersInScene))
             {
-                Transform t = shard.transform;
+                Transform t = obj.transform;
                 if (t.position.z < 20 && Math.Abs(t.position.x - Ship.x) <= 0.32f * t.localScale.x + 2)
                 {
                     t.position = new Vector3(Ship.x + 1000, t.position.y, t.position.z);
                 }
             }
             Engine.Frame();
+        }
+    }
+
+    private static void FlyClearUntil(Func<bool> done)
+    {
+        while (!done())
+        {
+            FlyClear(1 / 30f);
         }
     }
 
@@ -50,14 +58,18 @@ public class GameTests
         return shard;
     }
 
-    /// <summary>Brings a diamond to the ship, runs one frame, then parks it far ahead.</summary>
+    /// <summary>Keeps one diamond, brings it to the ship, runs one frame, then parks it far ahead.</summary>
     private static void Collect()
     {
+        TargetController.PowersInScene.Skip(1).ToList().ForEach(UnityEngine.Object.Destroy);
+        TargetController.PowersInScene.RemoveRange(1, TargetController.PowersInScene.Count - 1);
         GameObject diamond = TargetController.PowersInScene[0];
         diamond.transform.position = new Vector3(Ship.x, -3, 0);
         Engine.Frame();
         diamond.transform.position = new Vector3(0, -3, 100000);
     }
+
+    private int Count(string line) => output.ToString().Split('\n').Count(l => l.Trim() == line);
 
     private static bool Shown(string name) => Game.Screen().Split("\nshown: ")[1].Split(", ").Contains(name);
 
@@ -74,5 +86,269 @@ public class GameTests
         Assert.True(Shown("NewLevelPanel") && Shown("PROTO") && !Shown("PHOENIX"));
         FlyClear(Game.ClipLength + 0.1f);
         Assert.False(Shown("NewLevelPanel"));
+    }
+
+    [Fact]
+    public void ChallengeModeShowsItsBestAndPlaysGeneratedLevels()
+    {
+        PlayerPrefs.SetInt("MaxScore", 5);
+        Game.Load("challenge");
+        Assert.Equal(("5", "LEVEL", 55, 1), (Game_.MaxScoreTxt.text, Game_.NewLevelNameText.text, TargetController.TargetsInScene.Count, TargetController.PowersInScene.Count));
+        FlyClearUntil(() => Game_.NewLevelText.text == "2");
+        Assert.Equal(("LEVEL", 75f), (Game_.NewLevelNameText.text, TargetController.Speed));
+        Assert.Equal(0, PlayerPrefs.GetInt("1idx"));
+    }
+
+    [Fact]
+    public void SecondShipIsShownAndHasOneExtraLifePerRun()
+    {
+        Color black = new Color(19f / 255f, 19f / 255f, 20f / 255f);
+        Game.Load("level", "PHOENIX");
+        Assert.True(Shown("PHOENIX") && !Shown("PROTO"));
+        Assert.Equal(1, PlaneController.Instance.CurrentShip);
+        Pass(0);
+        Assert.Equal(1, Count("PHOENIX shatters"));
+        Assert.Equal(black, Game_.ShipMeshPheonix.material.color);
+        Assert.False(Shown("RetryPanel"));
+        Assert.Equal(70f, TargetController.Speed);
+        Pass(0);
+        Assert.True(Shown("RetryPanel"));
+        Game.Command("click retry");
+        Assert.Equal(Color.white, Game_.ShipMeshPheonix.material.color);
+        Engine.Frame();
+        Pass(0);
+        Assert.False(Shown("RetryPanel"));
+    }
+
+    [Fact]
+    public void FlyingMovesShardsToTheGroundAndSteeringMovesTheShip()
+    {
+        Game.Load();
+        float[] before = TargetController.TargetsInScene.Select(s => s.transform.position.z).ToArray();
+        string screen = Game.Command("fly 2 right");
+        Assert.Contains("CurrentDistanceTxt: 1 ", screen);
+        Assert.Contains("bars: 0.07 0.07 | ship x: 120.0 |", screen);
+        Assert.Equal(60, PlaneController.TickCounter);
+        Assert.All(TargetController.TargetsInScene.Select((s, i) => (s.transform.position, before[i])), p =>
+        {
+            Assert.Equal(p.Item2 - 140, p.position.z, 0.01);
+            Assert.Equal(-1, p.position.y);
+        });
+    }
+
+    [Theory]
+    [InlineData("level", "MaxScore0", 0)]
+    [InlineData("challenge", "MaxScore", 5)]
+    public void CrashEndsTheRunAndSavesTheBestOfTheMode(string mode, string key, int best)
+    {
+        PlayerPrefs.SetInt(key, best);
+        Game.Load(mode);
+        FlyClear(1.9f);
+        Pass(0);
+        string high = Math.Max(best, 1).ToString();
+        Assert.Equal((Math.Max(best, 1), 0), (PlayerPrefs.GetInt(key), PlayerPrefs.GetInt(key == "MaxScore" ? "MaxScore0" : "MaxScore")));
+        Assert.Equal(("1", high, high), (Game_.ScoreTxt.text, Game_.HighScoreText.text, Game_.MaxScoreTxt.text));
+        Assert.Equal(best == 0, Shown("NewHighScoreTxt"));
+        Assert.True(Shown("RetryPanel") && Shown("ContinueWithAdButton") && Shown("ContinueWithDiamondButton (greyed)"));
+        Assert.Equal((1, 1, 0.02f), (Count("PROTO shatters"), Count("sound: CrashSound"), Time.timeScale));
+        Assert.Contains("ship x: 0.0 ", Game.Command("fly 1 right"));
+    }
+
+    [Theory]
+    [InlineData(20, 30, 5.0f, false, "crash")]
+    [InlineData(20, 30, 5.2f, false, "right")]
+    [InlineData(8, 20, 2.3f, false, "crash")]
+    [InlineData(20, 10, -5.0f, false, "left")]
+    [InlineData(20, 30, -6.2f, false, "none")]
+    [InlineData(20, 30, 0, true, "none")]
+    public void ShardsWithinTheHitRadiusCrashAndCloseOnesBlinkTheirSide(float width, float height, float dx, bool loading, string outcome)
+    {
+        Game.Load();
+        SceneChangeController.isLoading = loading;
+        Pass(dx, width, height);
+        Assert.Equal(outcome == "crash", Shown("RetryPanel"));
+        Assert.Equal(outcome == "left", Game_.LeftBlinkObj.color.a > 0);
+        Assert.Equal(outcome == "right", Game_.RightBlinkObj.color.a > 0);
+        Assert.Equal(outcome == "left" || outcome == "right" ? 1 : 0, Count("sound: CloseCallSound"));
+    }
+
+    [Fact]
+    public void DiamondsShowOnTheHudAndAreSavedAtTheCrash()
+    {
+        PlayerPrefs.SetInt("DIAMONDS", 40);
+        Game.Load();
+        Collect();
+        Assert.Equal("41", Game_.DiamondTextHUD.text);
+        Assert.True(Game_.DiamondHUD.color.a > 0);
+        Assert.Equal((1, 1, 40), (Count("diamond_new shatters"), Count("sound: DiamondSound1"), PlayerPrefs.GetInt("DIAMONDS")));
+        Pass(0);
+        Assert.Equal((41, "41"), (PlayerPrefs.GetInt("DIAMONDS"), Game_.TotalDiamondsText.text));
+    }
+
+    [Fact]
+    public void PickupSoundStepsUpAndStartsOverAfterThreeSeconds()
+    {
+        Game.Load();
+        for (int i = 0; i < 4; i++)
+        {
+            Collect();
+        }
+        FlyClear(3.1f);
+        Collect();
+        string[] sounds = output.ToString().Split('\n').Where(l => l.StartsWith("sound: Diamond")).ToArray();
+        Assert.Equal(new[] { "1", "2", "3", "3", "1" }, sounds.Select(l => l.Trim()[^1..]));
+    }
+
+    [Fact]
+    public void FunnelNarrowsIntoTheCorridorWhichEndsAtTheFinishShare()
+    {
+        Game.Load();
+        FlyClearUntil(() => Game_.LBar.fillAmount >= 0.4f);
+        // Level 1: the funnel starts 60 wide around the ship's x (0); the corridor is 15 to 16 wide.
+        for (float width = 60; width > 15; width -= 0.5f)
+        {
+            Assert.Equal(-width, Pass(1000).transform.position.x);
+            Assert.Equal(width - 0.5f, Pass(1000).transform.position.x);
+        }
+        Transform wall = Pass(1000).transform;
+        Assert.InRange(wall.position.x, -16, -15);
+        Assert.InRange(wall.localScale.z, 50, 60);
+        FlyClearUntil(() => Game_.LBar.fillAmount >= 0.7f);
+        Assert.Equal(-1, Pass(1000).transform.position.y);
+        Assert.Equal(199, Pass(1000).transform.position.y);
+    }
+
+    [Fact]
+    public void FinishingALevelShowsTheNextAndSavesItsRecords()
+    {
+        Game.Load();
+        Game.Command("fly 1 right");
+        FlyClearUntil(() => Game_.NewLevelText.text == "2");
+        Assert.Equal("VALLEY", Game_.NewLevelNameText.text);
+        Assert.True(Shown("NewLevelPanel"));
+        Assert.Equal((1, 30), (PlayerPrefs.GetInt("1idx"), PlayerPrefs.GetInt("1val")));
+        Assert.Equal(1, Count("achievement ACHIEVEMENT_ID_LEVEL_1: 100"));
+        Engine.Frame();
+        Assert.Empty(TargetController.TargetsInScene);
+        FlyClear(2.5f);
+        Assert.Equal(55, TargetController.TargetsInScene.Count);
+    }
+
+    [Fact]
+    public void LevelNineUnlocksTheSecondShipOnceAndLevelTenEndsTheMode()
+    {
+        Game.Load();
+        FlyClearUntil(() => Game_.NewLevelText.text == "10");
+        Assert.True(Shown("NewShipPanel") && !Shown("NewLevelPanel"));
+        Assert.Equal(1, PlayerPrefs.GetInt("PHOENIX"));
+        FlyClear(Game.ClipLength + 0.1f);
+        Assert.True(!Shown("NewShipPanel") && Shown("NewLevelPanel"));
+        FlyClearUntil(() => Game.AtMenu);
+        Assert.Equal((0, true), (UnityEngine.SceneManagement.SceneManager.GetActiveScene().buildIndex, SceneChangeController.isLoading));
+        Assert.Equal((1, 1), (Count("achievement ACHIEVEMENT_ID_NEW_SHIP_1: 100"), Count("achievement ACHIEVEMENT_ID_LEVEL_10: 100")));
+        Assert.Equal(("11", "SALVATION"), (Game_.NewLevelText.text, Game_.NewLevelNameText.text));
+    }
+
+    [Fact]
+    public void RetryRestartsAtLevelOne()
+    {
+        Game.Load();
+        FlyClearUntil(() => Game_.NewLevelText.text == "2");
+        FlyClear(3);
+        Pass(0);
+        Assert.DoesNotContain("RetryPanel", Game.Command("click retry"));
+        Engine.Frame();
+        Assert.Equal((60, 70f, 1f), (TargetController.TargetsInScene.Count, TargetController.Speed, Time.timeScale));
+        Assert.Equal("0", Game_.CurrentDistanceTxt.text);
+    }
+
+    [Fact]
+    public void ContinueWithDiamondsCountsDownAndRestartsTheFailedLevel()
+    {
+        PlayerPrefs.SetInt("DIAMONDS", 100);
+        Game.Load();
+        FlyClearUntil(() => Game_.NewLevelText.text == "2");
+        FlyClear(3);
+        Pass(0);
+        Game.Command("click diamonds");
+        Assert.Equal(0, PlayerPrefs.GetInt("DIAMONDS"));
+        Engine.Frame();
+        Assert.Equal("21", Game_.CurrentDistanceTxt.text);
+        var counts = new System.Collections.Generic.List<string>();
+        while (Shown("CountDownObj"))
+        {
+            counts.Add(Game_.CountDown.text);
+            Engine.Frame();
+        }
+        Assert.Equal(new[] { "3", "2", "1" }, counts.Distinct());
+        Assert.Equal(("2", "VALLEY"), (Game_.NewLevelText.text, Game_.NewLevelNameText.text));
+        FlyClear(2.5f);
+        Assert.Equal(55, TargetController.TargetsInScene.Count);
+    }
+
+    [Fact]
+    public void EachContinueServesOnceARunAndRetryRestoresBoth()
+    {
+        PlayerPrefs.SetInt("DIAMONDS", 250);
+        Game.Load();
+        Pass(0);
+        Assert.True(Shown("ContinueWithAdButton") && Shown("ContinueWithDiamondButton"));
+        Game.Command("click ad");
+        FlyClear(5);
+        Pass(0);
+        Assert.Equal("ContinueWithAdButton is greyed out.", Game.Command("click ad"));
+        Assert.True(Shown("RetryPanel"));
+        Game.Command("click diamonds");
+        FlyClear(5);
+        Pass(0);
+        Assert.Equal(150, PlayerPrefs.GetInt("DIAMONDS"));
+        Assert.True(Shown("ContinueWithAdButton (greyed)") && Shown("ContinueWithDiamondButton (greyed)"));
+        Game.Command("click retry");
+        PlayerPrefs.SetInt("DIAMONDS", 99);
+        Engine.Frame();
+        Pass(0);
+        Assert.True(Shown("ContinueWithAdButton") && Shown("ContinueWithDiamondButton (greyed)"));
+    }
+
+    [Fact]
+    public void PanelsOpenAndCloseFromButtons()
+    {
+        Game.Load();
+        Assert.True(Shown("NewLevelPanel"));
+        Game.Command("close NewLevelPanel");
+        Assert.False(Shown("NewLevelPanel"));
+        Game.Command("open NewShipPanel");
+        Assert.True(Shown("NewShipPanel"));
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void SignInAtStartLetsTheScoreReachTheLeaderboard(bool signedIn)
+    {
+        GooglePlayManager.isLoggedIn = false;
+        Game.Load("challenge");
+        Assert.True(GooglePlayManager.isLoggedIn);
+        GooglePlayManager.isLoggedIn = signedIn;
+        FlyClear(1.9f);
+        Pass(0);
+        Assert.Equal(signedIn ? 1 : 0, Count("leaderboard LEADERBOARD_ID_CHALLENGE: 1"));
+    }
+
+    [Theory]
+    [InlineData("level", 1, 70, 2)]
+    [InlineData("level", 11, 100, 2.339)]
+    [InlineData("challenge", 1, 65, 2)]
+    [InlineData("challenge", 2, 75, 2.056)]
+    [InlineData("challenge", 4, 125, 2.621)]
+    [InlineData("challenge", 9, 425, 5.5)]
+    [InlineData("challenge", 10, 500, 5.5)]
+    [InlineData("challenge", 1000, 500, 5.5)]
+    public void LevelTablesSetSpeedAndTurnRate(string mode, int level, float speed, double turnRate)
+    {
+        Game.Load(mode);
+        Game_.SetLevelParameters(level);
+        Assert.Equal(speed, TargetController.Speed);
+        Assert.Equal(turnRate, PlaneController.Instance.RotationSpeed, 0.001);
     }
 }
