@@ -55,7 +55,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-        public bool activeSelf => active;
         public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool value) => active = value;
@@ -224,7 +223,6 @@ namespace UnityEngine
         public static float timeScale = 1;
         public static float fixedDeltaTime = 0.02f;
         public static float deltaTime { get; internal set; }
-        public static float time => (float)now;
     }
 
     public static class Application

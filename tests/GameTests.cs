@@ -18,7 +18,7 @@ public class GameTests
         Console.SetOut(output);
     }
 
-    private static TargetController Game_ => Game.Controller;
+    private static TargetController Controller => Game.Controller;
     private static Vector3 Ship => PlaneController.Instance.transform.position;
 
     /// <summary>Runs frames, moving each shard and diamond that is about to reach the ship aside first.</summary>
@@ -81,8 +81,8 @@ public class GameTests
         Assert.Equal(60, TargetController.TargetsInScene.Count);
         Assert.Equal(5, TargetController.PowersInScene.Count);
         Assert.All(TargetController.TargetsInScene.Concat(TargetController.PowersInScene), o => Assert.True(o.transform.position.z > 100));
-        Assert.Equal("7", Game_.MaxScoreTxt.text);
-        Assert.Equal(("1", "BAMBOO"), (Game_.NewLevelText.text, Game_.NewLevelNameText.text));
+        Assert.Equal("7", Controller.MaxScoreTxt.text);
+        Assert.Equal(("1", "BAMBOO"), (Controller.NewLevelText.text, Controller.NewLevelNameText.text));
         Assert.True(Shown("NewLevelPanel") && Shown("PROTO") && !Shown("PHOENIX"));
         FlyClear(Game.ClipLength + 0.1f);
         Assert.False(Shown("NewLevelPanel"));
@@ -93,9 +93,9 @@ public class GameTests
     {
         PlayerPrefs.SetInt("MaxScore", 5);
         Game.Load("challenge");
-        Assert.Equal(("5", "LEVEL", 55, 1), (Game_.MaxScoreTxt.text, Game_.NewLevelNameText.text, TargetController.TargetsInScene.Count, TargetController.PowersInScene.Count));
-        FlyClearUntil(() => Game_.NewLevelText.text == "2");
-        Assert.Equal(("LEVEL", 75f), (Game_.NewLevelNameText.text, TargetController.Speed));
+        Assert.Equal(("5", "LEVEL", 55, 1), (Controller.MaxScoreTxt.text, Controller.NewLevelNameText.text, TargetController.TargetsInScene.Count, TargetController.PowersInScene.Count));
+        FlyClearUntil(() => Controller.NewLevelText.text == "2");
+        Assert.Equal(("LEVEL", 75f), (Controller.NewLevelNameText.text, TargetController.Speed));
         Assert.Equal(0, PlayerPrefs.GetInt("1idx"));
     }
 
@@ -108,13 +108,13 @@ public class GameTests
         Assert.Equal(1, PlaneController.Instance.CurrentShip);
         Pass(0);
         Assert.Equal(1, Count("PHOENIX shatters"));
-        Assert.Equal(black, Game_.ShipMeshPheonix.material.color);
+        Assert.Equal(black, Controller.ShipMeshPheonix.material.color);
         Assert.False(Shown("RetryPanel"));
         Assert.Equal(70f, TargetController.Speed);
         Pass(0);
         Assert.True(Shown("RetryPanel"));
         Game.Command("click retry");
-        Assert.Equal(Color.white, Game_.ShipMeshPheonix.material.color);
+        Assert.Equal(Color.white, Controller.ShipMeshPheonix.material.color);
         Engine.Frame();
         Pass(0);
         Assert.False(Shown("RetryPanel"));
@@ -147,7 +147,7 @@ public class GameTests
         Pass(0);
         string high = Math.Max(best, 1).ToString();
         Assert.Equal((Math.Max(best, 1), 0), (PlayerPrefs.GetInt(key), PlayerPrefs.GetInt(key == "MaxScore" ? "MaxScore0" : "MaxScore")));
-        Assert.Equal(("1", high, high), (Game_.ScoreTxt.text, Game_.HighScoreText.text, Game_.MaxScoreTxt.text));
+        Assert.Equal(("1", high, high), (Controller.ScoreTxt.text, Controller.HighScoreText.text, Controller.MaxScoreTxt.text));
         Assert.Equal(best == 0, Shown("NewHighScoreTxt"));
         Assert.True(Shown("RetryPanel") && Shown("ContinueWithAdButton") && Shown("ContinueWithDiamondButton (greyed)"));
         Assert.Equal((1, 1, 0.02f), (Count("PROTO shatters"), Count("sound: CrashSound"), Time.timeScale));
@@ -167,8 +167,8 @@ public class GameTests
         SceneChangeController.isLoading = loading;
         Pass(dx, width, height);
         Assert.Equal(outcome == "crash", Shown("RetryPanel"));
-        Assert.Equal(outcome == "left", Game_.LeftBlinkObj.color.a > 0);
-        Assert.Equal(outcome == "right", Game_.RightBlinkObj.color.a > 0);
+        Assert.Equal(outcome == "left", Controller.LeftBlinkObj.color.a > 0);
+        Assert.Equal(outcome == "right", Controller.RightBlinkObj.color.a > 0);
         Assert.Equal(outcome == "left" || outcome == "right" ? 1 : 0, Count("sound: CloseCallSound"));
     }
 
@@ -178,11 +178,11 @@ public class GameTests
         PlayerPrefs.SetInt("DIAMONDS", 40);
         Game.Load();
         Collect();
-        Assert.Equal("41", Game_.DiamondTextHUD.text);
-        Assert.True(Game_.DiamondHUD.color.a > 0);
+        Assert.Equal("41", Controller.DiamondTextHUD.text);
+        Assert.True(Controller.DiamondHUD.color.a > 0);
         Assert.Equal((1, 1, 40), (Count("diamond_new shatters"), Count("sound: DiamondSound1"), PlayerPrefs.GetInt("DIAMONDS")));
         Pass(0);
-        Assert.Equal((41, "41"), (PlayerPrefs.GetInt("DIAMONDS"), Game_.TotalDiamondsText.text));
+        Assert.Equal((41, "41"), (PlayerPrefs.GetInt("DIAMONDS"), Controller.TotalDiamondsText.text));
     }
 
     [Fact]
@@ -203,7 +203,7 @@ public class GameTests
     public void FunnelNarrowsIntoTheCorridorWhichEndsAtTheFinishShare()
     {
         Game.Load();
-        FlyClearUntil(() => Game_.LBar.fillAmount >= 0.4f);
+        FlyClearUntil(() => Controller.LBar.fillAmount >= 0.4f);
         // Level 1: the funnel starts 60 wide around the ship's x (0); the corridor is 15 to 16 wide.
         for (float width = 60; width > 15; width -= 0.5f)
         {
@@ -213,7 +213,7 @@ public class GameTests
         Transform wall = Pass(1000).transform;
         Assert.InRange(wall.position.x, -16, -15);
         Assert.InRange(wall.localScale.z, 50, 60);
-        FlyClearUntil(() => Game_.LBar.fillAmount >= 0.7f);
+        FlyClearUntil(() => Controller.LBar.fillAmount >= 0.7f);
         Assert.Equal(-1, Pass(1000).transform.position.y);
         Assert.Equal(199, Pass(1000).transform.position.y);
     }
@@ -223,8 +223,8 @@ public class GameTests
     {
         Game.Load();
         Game.Command("fly 1 right");
-        FlyClearUntil(() => Game_.NewLevelText.text == "2");
-        Assert.Equal("VALLEY", Game_.NewLevelNameText.text);
+        FlyClearUntil(() => Controller.NewLevelText.text == "2");
+        Assert.Equal("VALLEY", Controller.NewLevelNameText.text);
         Assert.True(Shown("NewLevelPanel"));
         Assert.Equal((1, 30), (PlayerPrefs.GetInt("1idx"), PlayerPrefs.GetInt("1val")));
         Assert.Equal(1, Count("achievement ACHIEVEMENT_ID_LEVEL_1: 100"));
@@ -238,7 +238,7 @@ public class GameTests
     public void LevelNineUnlocksTheSecondShipOnceAndLevelTenEndsTheMode()
     {
         Game.Load();
-        FlyClearUntil(() => Game_.NewLevelText.text == "10");
+        FlyClearUntil(() => Controller.NewLevelText.text == "10");
         Assert.True(Shown("NewShipPanel") && !Shown("NewLevelPanel"));
         Assert.Equal(1, PlayerPrefs.GetInt("PHOENIX"));
         FlyClear(Game.ClipLength + 0.1f);
@@ -246,20 +246,20 @@ public class GameTests
         FlyClearUntil(() => Game.AtMenu);
         Assert.Equal((0, true), (UnityEngine.SceneManagement.SceneManager.GetActiveScene().buildIndex, SceneChangeController.isLoading));
         Assert.Equal((1, 1), (Count("achievement ACHIEVEMENT_ID_NEW_SHIP_1: 100"), Count("achievement ACHIEVEMENT_ID_LEVEL_10: 100")));
-        Assert.Equal(("11", "SALVATION"), (Game_.NewLevelText.text, Game_.NewLevelNameText.text));
+        Assert.Equal(("11", "SALVATION"), (Controller.NewLevelText.text, Controller.NewLevelNameText.text));
     }
 
     [Fact]
     public void RetryRestartsAtLevelOne()
     {
         Game.Load();
-        FlyClearUntil(() => Game_.NewLevelText.text == "2");
+        FlyClearUntil(() => Controller.NewLevelText.text == "2");
         FlyClear(3);
         Pass(0);
         Assert.DoesNotContain("RetryPanel", Game.Command("click retry"));
         Engine.Frame();
         Assert.Equal((60, 70f, 1f), (TargetController.TargetsInScene.Count, TargetController.Speed, Time.timeScale));
-        Assert.Equal("0", Game_.CurrentDistanceTxt.text);
+        Assert.Equal("0", Controller.CurrentDistanceTxt.text);
     }
 
     [Fact]
@@ -267,21 +267,21 @@ public class GameTests
     {
         PlayerPrefs.SetInt("DIAMONDS", 100);
         Game.Load();
-        FlyClearUntil(() => Game_.NewLevelText.text == "2");
+        FlyClearUntil(() => Controller.NewLevelText.text == "2");
         FlyClear(3);
         Pass(0);
         Game.Command("click diamonds");
         Assert.Equal(0, PlayerPrefs.GetInt("DIAMONDS"));
         Engine.Frame();
-        Assert.Equal("21", Game_.CurrentDistanceTxt.text);
+        Assert.Equal("21", Controller.CurrentDistanceTxt.text);
         var counts = new System.Collections.Generic.List<string>();
         while (Shown("CountDownObj"))
         {
-            counts.Add(Game_.CountDown.text);
+            counts.Add(Controller.CountDown.text);
             Engine.Frame();
         }
         Assert.Equal(new[] { "3", "2", "1" }, counts.Distinct());
-        Assert.Equal(("2", "VALLEY"), (Game_.NewLevelText.text, Game_.NewLevelNameText.text));
+        Assert.Equal(("2", "VALLEY"), (Controller.NewLevelText.text, Controller.NewLevelNameText.text));
         FlyClear(2.5f);
         Assert.Equal(55, TargetController.TargetsInScene.Count);
     }
@@ -347,7 +347,7 @@ public class GameTests
     public void LevelTablesSetSpeedAndTurnRate(string mode, int level, float speed, double turnRate)
     {
         Game.Load(mode);
-        Game_.SetLevelParameters(level);
+        Controller.SetLevelParameters(level);
         Assert.Equal(speed, TargetController.Speed);
         Assert.Equal(turnRate, PlaneController.Instance.RotationSpeed, 0.001);
     }
