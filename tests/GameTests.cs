@@ -46,12 +46,17 @@ public class GameTests
         }
     }
 
+    private static GameObject KeepFirst(System.Collections.Generic.List<GameObject> objects)
+    {
+        objects.Skip(1).ToList().ForEach(UnityEngine.Object.Destroy);
+        objects.RemoveRange(1, objects.Count - 1);
+        return objects[0];
+    }
+
     /// <summary>Keeps one shard, brings it level with the ship at an x offset and runs one frame.</summary>
     private static GameObject Pass(float dx, float width = 10, float height = 20)
     {
-        TargetController.TargetsInScene.Skip(1).ToList().ForEach(UnityEngine.Object.Destroy);
-        TargetController.TargetsInScene.RemoveRange(1, TargetController.TargetsInScene.Count - 1);
-        GameObject shard = TargetController.TargetsInScene[0];
+        GameObject shard = KeepFirst(TargetController.TargetsInScene);
         shard.transform.localScale = new Vector3(width, shard.transform.localScale.y, height);
         shard.transform.position = new Vector3(Ship.x + dx, -1, 0);
         Engine.Frame();
@@ -61,9 +66,7 @@ public class GameTests
     /// <summary>Keeps one diamond, brings it to the ship, runs one frame, then parks it far ahead.</summary>
     private static void Collect()
     {
-        TargetController.PowersInScene.Skip(1).ToList().ForEach(UnityEngine.Object.Destroy);
-        TargetController.PowersInScene.RemoveRange(1, TargetController.PowersInScene.Count - 1);
-        GameObject diamond = TargetController.PowersInScene[0];
+        GameObject diamond = KeepFirst(TargetController.PowersInScene);
         diamond.transform.position = new Vector3(Ship.x, -3, 0);
         Engine.Frame();
         diamond.transform.position = new Vector3(0, -3, 100000);
