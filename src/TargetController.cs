@@ -623,7 +623,7 @@ public class TargetController : MonoBehaviour
         // in distance units. Example: at LevelLength 30 and Speed 70 the level ends at 2100. Speed
         // is per level, so the new end depends on the new level's speed. If the denominator is
         // zero the fill becomes infinite or NaN.
-        LBar.fillAmount = (float)(CurrentDistance - PreviousLength) / (float)((LevelLength * Speed) - PreviousLength);
+        LBar.fillAmount = (CurrentDistance - PreviousLength) / ((LevelLength * Speed) - PreviousLength);
         RBar.fillAmount = LBar.fillAmount;
 
         // The funnel starts once per level, centred on the ship's current x, half a spawn depth
@@ -681,8 +681,8 @@ public class TargetController : MonoBehaviour
                 // Per-level PlayerPrefs keys are built as "<level>idx" (times finished) and
                 // "<level>val" (running total of PlaneController.TickCounter). SetLevelParameters
                 // resets TickCounter for the next level.
-                PlayerPrefs.SetInt((CurrentLevel + "idx").ToString(), PlayerPrefs.GetInt((CurrentLevel + "idx").ToString(), 0) + 1);
-                PlayerPrefs.SetInt((CurrentLevel + "val").ToString(), PlayerPrefs.GetInt((CurrentLevel + "val").ToString(), 0) + PlaneController.TickCounter);
+                PlayerPrefs.SetInt(CurrentLevel + "idx", PlayerPrefs.GetInt(CurrentLevel + "idx", 0) + 1);
+                PlayerPrefs.SetInt(CurrentLevel + "val", PlayerPrefs.GetInt(CurrentLevel + "val", 0) + PlaneController.TickCounter);
             }
 
             if (!isChallengeMode && GooglePlayManager.isLoggedIn && Social.localUser.authenticated)
@@ -1188,7 +1188,7 @@ public class TargetController : MonoBehaviour
         ShardParticles.startSpeed = Speed / 2;
         // Turn rate scales with level speed: 2 at speed 70, 5.5 at speed 380. Lerp clamps its
         // factor, so slower levels keep 2 and faster ones (up to 500) stay at 5.5.
-        PlaneController.Instance.RotationSpeed = (Mathf.Lerp(0f, 3.5f, (float)(Speed - 70f) / (380f - 70f)) + 2);
+        PlaneController.Instance.RotationSpeed = (Mathf.Lerp(0f, 3.5f, (Speed - 70f) / (380f - 70f)) + 2);
         PlaneController.TickCounter = 0;
     }
 
