@@ -967,7 +967,7 @@ public class TargetController : MonoBehaviour
             {
                 ContinueWithAdButton.interactable = true;
                 ContinueWithAdButton0.color = FlatFullBlack;
-                ContinueWithAdButton1.color = new Color(1, 1, 1, 1);
+                ContinueWithAdButton1.color = Color.white;
                 ContinueWithAdButton2.color = FlatFullRed;
             }
             else
@@ -987,7 +987,7 @@ public class TargetController : MonoBehaviour
             {
                 ContinueWithDiamondButton.interactable = true;
                 ContinueWithDiamondButton0.color = FlatFullRed;
-                ContinueWithDiamondButton1.color = new Color(1, 1, 1, 1);
+                ContinueWithDiamondButton1.color = Color.white;
                 ContinueWithDiamondButton2.color = FlatFullRed;
             }
             else
