@@ -580,21 +580,21 @@ public class TargetController : MonoBehaviour
             }
         }
 
-        foreach (GameObject targetObj in PowersInScene)
+        foreach (GameObject powerObj in PowersInScene)
         {
             // Diamond objects are null-checked, unlike shards; this loop works through null
             // entries.
-            if (targetObj != null)
+            if (powerObj != null)
             {
-                targetObj.transform.position -= Vector3.forward * Speed * Time.deltaTime;
-                if (targetObj.transform.position.z <= 0)
+                powerObj.transform.position -= Vector3.forward * Speed * Time.deltaTime;
+                if (powerObj.transform.position.z <= 0)
                 {
-                    float Dist = Vector2.Distance(new Vector2(targetObj.transform.position.x, targetObj.transform.position.y), new Vector2(PlaneController.Instance.transform.position.x, PlaneController.Instance.transform.position.y));
+                    float Dist = Vector2.Distance(new Vector2(powerObj.transform.position.x, powerObj.transform.position.y), new Vector2(PlaneController.Instance.transform.position.x, PlaneController.Instance.transform.position.y));
                     // Pickup radius is a fixed 3.5 units in x and y. The diamond is respawned
                     // ahead whether or not it was collected.
                     if (Dist <= 3.5f)
                     {
-                        targetObj.transform.FindChild("diamond_new").GetComponent<MeshExploder>().Explode();
+                        powerObj.transform.FindChild("diamond_new").GetComponent<MeshExploder>().Explode();
 
                         TempDiamonds += 1;
                         // The HUD shows the saved total plus this run's uncommitted diamonds;
@@ -610,7 +610,7 @@ public class TargetController : MonoBehaviour
                         isDiamondCombo = true;
                         timeDC = 0;
                     }
-                    targetObj.transform.position = new Vector3(UnityEngine.Random.Range(-TargetRadiusX + PlaneController.Instance.transform.position.x, TargetRadiusX + PlaneController.Instance.transform.position.x), -3f, UnityEngine.Random.Range(TargetRadiusZ, TargetRadiusZ + TargetRadiusZ));
+                    powerObj.transform.position = new Vector3(UnityEngine.Random.Range(-TargetRadiusX + PlaneController.Instance.transform.position.x, TargetRadiusX + PlaneController.Instance.transform.position.x), -3f, UnityEngine.Random.Range(TargetRadiusZ, TargetRadiusZ + TargetRadiusZ));
                 }
             }
         }
